@@ -117,6 +117,7 @@ public class TrayApplicationContext : ApplicationContext
             Interval = 2000
         };
         _statusPollTimer.Tick += OnStatusPollTimerTick;
+        _statusPollTimer.Start();
 
         // FW check interval is controlled by OnUpdateTimerTick; the LastFwCheck interval is the actual gate
         _updateTimer = new System.Windows.Forms.Timer
@@ -240,7 +241,7 @@ public class TrayApplicationContext : ApplicationContext
         // Called from the background install task while the install is blocking
         // on this answer.
         if (InvokeRequired(out var ui))
-            return ui.Invoke(() => ConfirmUntrustedInstaller(problem));
+            return (bool)ui.Invoke(() => ConfirmUntrustedInstaller(problem));
 
         return System.Windows.Forms.MessageBox.Show(
             string.Format(Strings.UnverifiedInstallerText, problem),
@@ -1898,7 +1899,7 @@ public class TrayApplicationContext : ApplicationContext
 
         public DeviceChangeWindow()
         {
-            CreateHandle(new CreateParams());
+            CreateHandle(new CreateParams { Caption = "" });
         }
 
         protected override void WndProc(ref Message m)

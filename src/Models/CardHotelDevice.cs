@@ -43,7 +43,7 @@ public class CardHotelDevice
         get
         {
             if (!string.IsNullOrEmpty(DeviceId))
-                return string.Format(Strings.CardHotelWithId, DeviceId.Substring(0, 8), ComPort);
+                return string.Format(Strings.CardHotelWithId, DeviceId.Substring(0, Math.Min(8, DeviceId.Length)), ComPort);
             return string.Format(Strings.CardHotelNoId, ComPort);
         }
     }

@@ -44,6 +44,7 @@ internal static class Strings
     internal static string DriverInstallFailedOpenFolder => Get();
     internal static string DriverInstallFailedManualDownload => Get();
     internal static string DriverInstallFailedTitle => Get();
+    internal static string DriverInstallerExitCode => Get();
 
     // Modo (estado del puerto)
     internal static string ModeBroker => Get();

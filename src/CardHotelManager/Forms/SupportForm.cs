@@ -413,10 +413,10 @@ public class SupportForm : Form
 
         var rawSizeMb = totalRawSize / (1024.0 * 1024.0);
         var text = string.Format(Strings.SupportFileCount, selectedFiles.Count, rawSizeMb);
-        var partCount = SupportBundle.PartCountOf(estimatedPackedSize, SupportBundle.DefaultPartSizeBytes);
+        var partCount = SupportBundle.PartCountOf(estimatedPackedSize, SupportBundle.MaxPartBytes);
         if (partCount > 1)
         {
-            text += $" (~{partCount} x {SupportBundle.DefaultPartSizeBytes / (1024 * 1024)} MB)";
+            text += $" (~{partCount} x {SupportBundle.MaxPartBytes / (1024 * 1024)} MB)";
         }
         _fileSizeLabel.Text = text;
     }
@@ -440,7 +440,7 @@ public class SupportForm : Form
                 // tanks_report_server timestamped archives are already gzipped, stored as-is
                 var level = SupportSelection.IsArchive(file)
                     ? CompressionLevel.NoCompression
-                    : CompressionLevel.SmallestSize;
+                    : CompressionLevel.Optimal;
                 using var entryStream = zip.CreateEntry(UniqueEntryName(Path.GetFileName(file), usedNames), level).Open();
                 input.CopyTo(entryStream);
             }
