@@ -16,7 +16,7 @@ namespace ObreMex.Services;
 
 public class FreshdeskService
 {
-    private const string FreshdeskDomain = "https://helpdesk.example";
+    private static readonly string FreshdeskDomain = Environment.GetEnvironmentVariable("OBREMEX_FRESHDESK_URL") ?? "https://helpdesk.example";
     private const string ApiEndpoint = "/api/v2/tickets";
     private const int NoteAttempts = 3;
     private const int MaxFollowUpTickets = 3;
