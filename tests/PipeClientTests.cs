@@ -14,9 +14,10 @@ public class PipeClientTests
         "{\"index\":0,\"state\":2,\"atr\":\"3B8F80\"},{\"index\":1,\"state\":1}]}],\"busy_ports\":[\"COM7\"]}}";
 
     /// <summary>Serves one connection on the pipe "ObreMex", answering each request line in turn.</summary>
-    private static Task<List<JsonElement>> ServeOnce(params string[] responses) => Task.Run(async () =>
+    private static async Task<List<JsonElement>> ServeOnce(params string[] responses)
     {
         var requests = new List<JsonElement>();
+        // Listening before the client connects: the connection waits in the socket's backlog
         using var pipe = new NamedPipeServerStream("ObreMex", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         await pipe.WaitForConnectionAsync();
         using var reader = new StreamReader(pipe);
@@ -27,7 +28,7 @@ public class PipeClientTests
             await writer.WriteLineAsync(response);
         }
         return requests;
-    });
+    }
 
     [Fact]
     public async Task Commands_AreWrittenAsJsonLinesAndTheAnswersRead()
