@@ -50,4 +50,25 @@ public class SettingsAndTextsTests
             .Select(p => p.Name).ToList();
         Assert.Empty(missing);
     }
+
+    public static IEnumerable<object[]> OtherLanguages =>
+        LanguageHelper.Languages.Where(l => l.Code != "en").Select(l => new object[] { l.Code });
+
+    private static string Placeholders(string text) =>
+        string.Join(" ", Regex.Matches(text, @"\{\d+(:[^}]*)?\}").Cast<Match>().Select(m => m.Value).OrderBy(v => v));
+
+    [Theory]
+    [MemberData(nameof(OtherLanguages))]
+    public void Translation_HoldsEveryTextWithTheSamePlaceholders(string code)
+    {
+        var translated = Texts.GetResourceSet(new CultureInfo(code), true, false);
+        Assert.NotNull(translated);
+
+        foreach (var entry in Texts.GetResourceSet(CultureInfo.InvariantCulture, true, false)!.Cast<System.Collections.DictionaryEntry>())
+        {
+            var text = translated!.GetString((string)entry.Key);
+            Assert.True(text != null, $"{code} lacks {entry.Key}");
+            Assert.True(Placeholders((string)entry.Value!) == Placeholders(text!), $"{code} {entry.Key}: {text}");
+        }
+    }
 }
