@@ -1921,7 +1921,8 @@ public class TrayApplicationContext : ApplicationContext
         {
             if (Handle != IntPtr.Zero)
             {
-                DestroyHandle();
+                try { DestroyHandle(); }
+                catch (InvalidCastException ex) { Log.Debug(ex, "DestroyHandle threw"); }
             }
         }
     }
