@@ -28,6 +28,7 @@ public class TrayApplicationContext : ApplicationContext
     private List<CardHotelDevice> _devices = new();
     private bool _pipeConnected;
     private bool _scanInProgress;
+    private readonly object _scanLock = new();
     private DateTime _lastFullDiscovery = DateTime.MinValue;
     private readonly HashSet<string> _fwCheckedVersions = new(StringComparer.OrdinalIgnoreCase);
 
@@ -325,9 +326,12 @@ public class TrayApplicationContext : ApplicationContext
 
     private async Task RefreshDevices(bool forceFullDiscovery = false)
     {
-        if (_scanInProgress)
-            return;
-        _scanInProgress = true;
+        lock (_scanLock)
+        {
+            if (_scanInProgress)
+                return;
+            _scanInProgress = true;
+        }
 
         try
         {
@@ -601,7 +605,7 @@ public class TrayApplicationContext : ApplicationContext
 
         foreach (var hotel in pipeStatus.Data.Hotels)
         {
-            if (!hotel.Available || string.IsNullOrEmpty(hotel.ComPort))
+            if (string.IsNullOrEmpty(hotel.ComPort))
                 continue;
 
             // Find or create matching discovered device
@@ -610,6 +614,9 @@ public class TrayApplicationContext : ApplicationContext
 
             if (device == null)
             {
+                if (!hotel.Available)
+                    continue;
+
                 // Proxy knows about a hotel that registry discovery missed
                 device = new CardHotelDevice
                 {
@@ -661,6 +668,11 @@ public class TrayApplicationContext : ApplicationContext
 
     private void BuildContextMenu()
     {
+        foreach (var item in _contextMenu.Items.Cast<ToolStripItem>().ToList())
+        {
+            item.Image?.Dispose();
+            item.Dispose();
+        }
         _contextMenu.Items.Clear();
         _contextMenu.ShowItemToolTips = true;
 
@@ -1147,7 +1159,7 @@ public class TrayApplicationContext : ApplicationContext
             }
 
             // Restart the hotel so the proxy recreates DEVICE.TXT
-            await RestartHotel(device);
+            if (!await RestartHotel(device)) return;
 
             _notifyIcon.ShowBalloonTip(
                 3000,
@@ -1262,8 +1274,9 @@ public class TrayApplicationContext : ApplicationContext
 
             // Check for corruption
             var needsRepair = DriveNeedsRepair(device);
+            var alreadyFlagged = DriveNeedsRepairCached(device);
             SetDriveNeedsRepairCached(device.DriveLetter, needsRepair);
-            if (needsRepair)
+            if (needsRepair && !alreadyFlagged)
             {
                 var driveLetter = device.DriveLetter;
                 var displayName = device.DisplayName;

@@ -1,4 +1,6 @@
 using System.IO.Pipes;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Text;
 using System.Text.Json;
 using ObreMex.Models;
@@ -67,6 +69,22 @@ public class PipeClientTests
         Assert.Equal(1, requests[1].GetProperty("hotel_index").GetInt32());
         Assert.Equal(5, requests[4].GetProperty("hotel_index").GetInt32());
         Assert.True(requests[5].GetProperty("enabled").GetBoolean());
+    }
+
+    [Fact]
+    public void StatusMerge_TakesAKnownHotelThatTheProxyReportsUnavailableOffline()
+    {
+        var status = JsonSerializer.Deserialize<PipeResponse>(Status.Replace("\"available\":true", "\"available\":false"))!;
+        var known = new List<CardHotelDevice> { new() { ComPort = "COM4", IsOnline = true } };
+        var unknown = new List<CardHotelDevice>();
+        var merge = typeof(TrayApplicationContext).GetMethod("MergeDeviceInfo", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var tray = FormatterServices.GetUninitializedObject(typeof(TrayApplicationContext));
+
+        merge.Invoke(tray, new object[] { known, status });
+        merge.Invoke(tray, new object[] { unknown, status });
+
+        Assert.False(known[0].IsOnline);
+        Assert.Empty(unknown);
     }
 
     [Fact]

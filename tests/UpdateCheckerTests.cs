@@ -103,18 +103,24 @@ public class UpdateCheckerTests : IDisposable
         Directory.Delete(Path.GetDirectoryName(drive)!, true);
     }
 
-    [Fact]
-    public async Task UnsignedInstaller_Declined_RunsNothing()
+    [Theory]
+    [InlineData(null)]
+    // A small program signed with osslsigncode by a self-made "CN=Talmetia Card Hotel Driver" certificate
+    [InlineData("SelfSignedTalmetia.exe")]
+    public async Task UnverifiedInstaller_Declined_RunsNothing(string? signedProgram)
     {
-        Publish("/driver/CardHotelDriverSetup.exe", "not a signed program");
+        var installer = signedProgram == null
+            ? Encoding.ASCII.GetBytes("not a signed program")
+            : File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", signedProgram));
+        _files["GET /driver/CardHotelDriverSetup.exe"] = installer;
         var asked = new List<string>();
 
-        // Running these bytes would throw: returning quietly means nothing was started
+        // Running unsigned bytes would throw: returning quietly means nothing was started
         await _checker.DownloadAndInstallDriver(problem => { asked.Add(problem); return false; });
 
         Assert.Single(asked);
         Assert.False(string.IsNullOrWhiteSpace(asked[0]));
-        Assert.Equal("not a signed program", File.ReadAllText(UpdateChecker.InstallerTempPath));
+        Assert.Equal(installer, File.ReadAllBytes(UpdateChecker.InstallerTempPath));
     }
 
     [Fact]

@@ -25,7 +25,7 @@ namespace ObreMex.Services
                 if (File.Exists(SharedSettingsPath))
                 {
                     var json = File.ReadAllText(SharedSettingsPath);
-                    var doc = JsonDocument.Parse(json);
+                    using var doc = JsonDocument.Parse(json);
                     if (doc.RootElement.TryGetProperty("serial_log_enabled", out var serialLog))
                     {
                         SerialLogEnabled = serialLog.GetBoolean();

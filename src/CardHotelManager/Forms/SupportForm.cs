@@ -429,22 +429,30 @@ public class SupportForm : Form
         Directory.CreateDirectory(tempDir);
         var zipPath = Path.Combine(tempDir, BundleFileName());
 
-        await Task.Run(() =>
+        try
         {
-            using var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create);
-            var usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var file in selectedFiles.Where(File.Exists))
+            await Task.Run(() =>
             {
-                using var input = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                // Logs are highly compressible text and get the smallest size; the
-                // tanks_report_server timestamped archives are already gzipped, stored as-is
-                var level = SupportSelection.IsArchive(file)
-                    ? CompressionLevel.NoCompression
-                    : CompressionLevel.Optimal;
-                using var entryStream = zip.CreateEntry(UniqueEntryName(Path.GetFileName(file), usedNames), level).Open();
-                input.CopyTo(entryStream);
-            }
-        });
+                using var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create);
+                var usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                foreach (var file in selectedFiles.Where(File.Exists))
+                {
+                    using var input = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                    // Logs are highly compressible text and get the smallest size; the
+                    // tanks_report_server timestamped archives are already gzipped, stored as-is
+                    var level = SupportSelection.IsArchive(file)
+                        ? CompressionLevel.NoCompression
+                        : CompressionLevel.Optimal;
+                    using var entryStream = zip.CreateEntry(UniqueEntryName(Path.GetFileName(file), usedNames), level).Open();
+                    input.CopyTo(entryStream);
+                }
+            });
+        }
+        catch
+        {
+            Directory.Delete(tempDir, recursive: true);
+            throw;
+        }
 
         return zipPath;
     }

@@ -59,10 +59,11 @@ public class AboutForm : Form
         StartPosition = FormStartPosition.CenterParent;
         ShowInTaskbar = false;
 
-        var icon = LoadAppIcon();
+        using var icon = LoadAppIcon();
         if (icon != null)
         {
-            var iconBmp = new Icon(icon, 48, 48).ToBitmap();
+            using var sizedIcon = new Icon(icon, 48, 48);
+            var iconBmp = sizedIcon.ToBitmap();
             var pictureBox = new PictureBox
             {
                 Image = iconBmp, Location = new Point(20, 20), Size = new Size(48, 48),
@@ -221,7 +222,7 @@ public class AboutForm : Form
     {
         try
         {
-            var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("ObreMex.Icon.ico");
+            using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("ObreMex.Icon.ico");
             return stream != null ? new Icon(stream) : null;
         }
         catch (Exception ex)

@@ -168,8 +168,10 @@ public class DeviceDiscovery
             using var searcher = new ManagementObjectSearcher(
                 "SELECT * FROM Win32_PnPEntity WHERE ClassGuid='{4d36e978-e325-11ce-bfc1-08002be10318}'");
 
-            foreach (ManagementObject obj in searcher.Get())
+            using var entities = searcher.Get();
+            foreach (ManagementObject obj in entities)
             {
+                using var entity = obj;
                 var hardwareIds = obj["HardwareID"] as string[];
                 if (hardwareIds == null) continue;
 
@@ -420,13 +422,17 @@ public class DeviceDiscovery
             using var diskSearcher = new ManagementObjectSearcher(
                 $"ASSOCIATORS OF {{Win32_LogicalDisk.DeviceID='{EscapeWql(driveLetter)}'}} WHERE AssocClass=Win32_LogicalDiskToPartition");
             
-            foreach (ManagementObject partition in diskSearcher.Get())
+            using var partitions = diskSearcher.Get();
+            foreach (ManagementObject partition in partitions)
             {
+                using var partitionObject = partition;
                 using var driveSearcher = new ManagementObjectSearcher(
                     $"ASSOCIATORS OF {{Win32_DiskPartition.DeviceID='{EscapeWql(partition["DeviceID"]?.ToString() ?? "")}'}} WHERE AssocClass=Win32_DiskDriveToDiskPartition");
                 
-                foreach (ManagementObject drive in driveSearcher.Get())
+                using var drives = driveSearcher.Get();
+                foreach (ManagementObject drive in drives)
                 {
+                    using var driveObject = drive;
                     string driveId = drive["PNPDeviceID"]?.ToString() ?? "";
                     if (!string.IsNullOrEmpty(driveId))
                     {

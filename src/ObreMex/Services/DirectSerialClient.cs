@@ -134,6 +134,8 @@ public class DirectSerialClient
                 {
                     int status = SendAndReceiveWithStatus(port, (byte)slotNum, INST_STATUS_REQUEST, Array.Empty<byte>()).Status;
 
+                    if (status < 0)
+                        throw new IOException($"No valid answer from slot {slotNum}");
                     if (status == STAT_NO_READER) continue;
 
                     var state = status switch

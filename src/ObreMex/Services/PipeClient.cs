@@ -19,7 +19,7 @@ public class PipeClient : IDisposable
         try
         {
             _pipe?.Dispose();
-            _pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut);
+            _pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
             await _pipe.ConnectAsync(1000);
             _connected = _pipe.IsConnected;
             return _connected;

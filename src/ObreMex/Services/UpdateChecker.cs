@@ -130,7 +130,7 @@ public class UpdateChecker
     }
 
     /// <summary>
-    /// Downloads the driver installer, checks that Talmetia signed it, and runs it.
+    /// Downloads the driver installer, checks that Talmetia signed it with a trusted certificate, and runs it.
     /// An unverified installer runs only when <paramref name="confirmUntrusted"/> answers yes.
     /// </summary>
     public async Task DownloadAndInstallDriver(Func<string, bool> confirmUntrusted)
@@ -140,8 +140,9 @@ public class UpdateChecker
         string? problem = null;
         try
         {
-            var subject = X509Certificate.CreateFromSignedFile(InstallerTempPath).Subject;
-            if (!subject.Contains("Talmetia", StringComparison.OrdinalIgnoreCase))
+            using var certificate = new X509Certificate2(X509Certificate.CreateFromSignedFile(InstallerTempPath));
+            var subject = certificate.Subject;
+            if (!subject.Contains("Talmetia", StringComparison.OrdinalIgnoreCase) || !certificate.Verify())
                 problem = subject;
         }
         catch (Exception ex)
