@@ -1214,7 +1214,7 @@ public class TrayApplicationContext : ApplicationContext
                 // history makes the next firmware check compare the devices again.
                 _fwCheckedVersions.Clear();
 
-                await RestartHotel(device);
+                if (!await RestartHotel(device)) return;
 
                 _notifyIcon.ShowBalloonTip(
                     5000,
