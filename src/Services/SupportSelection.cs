@@ -57,11 +57,11 @@ public static class SupportSelection
     public static HashSet<string> Defaults(IEnumerable<Candidate> files, long budget = DefaultBundleBytes)
     {
         var selected = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var raws = new List<Candidate>();
+        var archives = new List<Candidate>();
         long estimated = 0;
         foreach (var f in files)
         {
-            if (IsArchive(f.Path)) raws.Add(f);
+            if (IsArchive(f.Path)) archives.Add(f);
             else
             {
                 selected.Add(f.Path);
@@ -70,7 +70,7 @@ public static class SupportSelection
         }
 
         var excluded = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var f in raws.OrderByDescending(a => a.LastWrite))
+        foreach (var f in archives.OrderByDescending(a => a.LastWrite))
         {
             var folder = Path.GetDirectoryName(f.Path) ?? "";
             if (excluded.Contains(folder) || estimated + f.Length > budget)

@@ -33,7 +33,7 @@ public class DeviceDiscovery
         public string ParentDeviceId { get; set; } = string.Empty;
     }
 
-    private class DriveInfo2
+    private class CardHotelDriveInfo
     {
         public string DriveLetter { get; set; } = string.Empty;
         public string ParentDeviceId { get; set; } = string.Empty;
@@ -220,9 +220,9 @@ public class DeviceDiscovery
     /// Finds Card Hotel drives: removable drives whose parent USB device carries
     /// the Talmetia VID and one of the Card Hotel PIDs.
     /// </summary>
-    private List<DriveInfo2> FindHardhotelDrives()
+    private List<CardHotelDriveInfo> FindHardhotelDrives()
     {
-        var drives = new List<DriveInfo2>();
+        var drives = new List<CardHotelDriveInfo>();
 
         try
         {
@@ -245,7 +245,7 @@ public class DeviceDiscovery
                     if (!isCardHotel)
                         continue;
 
-                    drives.Add(new DriveInfo2
+                    drives.Add(new CardHotelDriveInfo
                     {
                         DriveLetter = drive.Name[..2],
                         ParentDeviceId = parentId,
@@ -272,7 +272,7 @@ public class DeviceDiscovery
     // Device Matching
     // ------------------------------------------------------------------
 
-    private DriveInfo2? MatchDriveToComPort(string comParentId, List<DriveInfo2> drives)
+    private CardHotelDriveInfo? MatchDriveToComPort(string comParentId, List<CardHotelDriveInfo> drives)
     {
         if (!string.IsNullOrEmpty(comParentId))
         {
