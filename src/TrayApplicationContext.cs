@@ -633,7 +633,7 @@ public class TrayApplicationContext : ApplicationContext
 
             // Overlay slot data from proxy
             device.Slots = hotel.Slots
-                .Where(s => s.State != 0) // Skip absent slots
+                .Where(s => s.State != (int)CardState.NoReader) // Skip absent slots
                 .Select(s => new CardSlot
                 {
                     SlotNumber = s.Index + 1, // Pipe uses 0-indexed, menu uses 1-indexed
@@ -843,7 +843,7 @@ public class TrayApplicationContext : ApplicationContext
                                     if (hotel != null)
                                     {
                                         slots = hotel.Slots
-                                            .Where(s => s.State != 0)
+                                            .Where(s => s.State != (int)CardState.NoReader)
                                             .Select(s => new CardSlot
                                             {
                                                 SlotNumber = s.Index + 1,

@@ -10,7 +10,7 @@ public static class SupportSelection
     /// Total packed size targeted by the default preselection and the bundle indicator
     /// (ten bundle parts).
     /// </summary>
-    public const long DefaultBundleBytes = 10L * 18874368;
+    public const long DefaultBundleBytes = 10L * SupportBundle.MaxPartBytes;
 
     /// <summary>
     /// Assumed compression ratio of raw logs. Used only for the default

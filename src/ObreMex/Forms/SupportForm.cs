@@ -312,7 +312,7 @@ public class SupportForm : Form
                 var message = Strings.SupportSuccessText;
                 if (!outcome.Complete)
                 {
-                    message += $"\n\n{"The log bundle was not uploaded completely, parts sent: "}{outcome.SentParts}/{outcome.PartCount}";
+                    message += $"\n\n{FreshdeskService.IncompleteNote}{outcome.SentParts}/{outcome.PartCount}";
                 }
                 MessageBox.Show(message,
                               Strings.SupportSuccessTitle, MessageBoxButtons.OK,
@@ -345,7 +345,7 @@ public class SupportForm : Form
         // Pre-select the latest timestamped tanks_report_server_* archive + the
         // rotating service logs, capped at 180 MB per batch
         var candidates = logFiles.Select(SupportSelection.Candidate.Of).ToList();
-        var defaults = SupportSelection.Defaults(candidates, 180L * 1024 * 1024);
+        var defaults = SupportSelection.Defaults(candidates, SupportSelection.DefaultBundleBytes);
 
         foreach (var filePath in logFiles)
         {

@@ -63,7 +63,7 @@ public class FreshdeskService
     public async Task<TicketOutcome> CreateTicketWithBundle(string email, string subject, string description,
         string bundlePath, string bundleName, string tempDir, IProgress<(int part, int total)> progress = null)
     {
-        var plan = SupportBundle.Prepare(bundlePath ?? "", bundleName, tempDir, 18 * 1024 * 1024);
+        var plan = SupportBundle.Prepare(bundlePath ?? "", bundleName, tempDir, SupportBundle.MaxPartBytes);
 
         try
         {
@@ -164,7 +164,7 @@ public class FreshdeskService
             }
 
             using var request = new HttpRequestMessage(HttpMethod.Post,
-                $"{FreshdeskDomain}/api/v2/tickets/{ticketId}/notes");
+                $"{FreshdeskDomain}{ApiEndpoint}/{ticketId}/notes");
             request.Headers.Authorization = new AuthenticationHeaderValue("Basic", authValue);
             request.Content = content;
 
