@@ -61,7 +61,7 @@ public class TrayApplicationContext : ApplicationContext
         {
             Icon = LoadAppIcon(),
             Visible = true,
-            Text = Resources.Strings.AppName,
+            Text = Strings.AppName,
             ContextMenuStrip = _contextMenu
         };
 
@@ -785,11 +785,9 @@ public class TrayApplicationContext : ApplicationContext
                 // Cards submenu with slot states
                 var cardsWithCard = device.Slots.Count(s => s.HasCard);
                 var cardsTotal = device.Slots.Count;
-                var cardsLabel = cardsTotal == 0 && !device.IsOnline
+                var cardsLabel = cardsTotal == 0
                     ? Strings.MenuCardsClickToLoad
-                    : cardsTotal == 0
-                        ? Strings.MenuCardsClickToLoad
-                        : string.Format(Strings.MenuCardsCount, cardsWithCard, cardsTotal);
+                    : string.Format(Strings.MenuCardsCount, cardsWithCard, cardsTotal);
                 var cardsMenu = new ToolStripMenuItem(cardsLabel);
 
                 // Capture device for lazy loading
@@ -945,12 +943,7 @@ public class TrayApplicationContext : ApplicationContext
                 var restartItem = new ToolStripMenuItem(Strings.MenuRestart);
                 // Always enable Restart - device discovery runs even when proxy is offline,
                 // and RestartHotel has a direct serial fallback
-                var canRestart = true;
-                restartItem.Enabled = canRestart;
-                if (canRestart)
-                {
-                    restartItem.Click += (_, _) => RestartHotel(device, reportFailure: true);
-                }
+                restartItem.Click += (_, _) => RestartHotel(device, reportFailure: true);
                 deviceItem.DropDownItems.Add(restartItem);
 
                 // "Repair DEVICE.TXT" — deletes the corrupt file and restarts the hotel
@@ -976,12 +969,7 @@ public class TrayApplicationContext : ApplicationContext
                 }
 
                 var updateFwItem = new ToolStripMenuItem(Strings.MenuUpdateFirmware);
-                var canUpdateFw = canRestart; // same condition
-                updateFwItem.Enabled = canUpdateFw;
-                if (canUpdateFw)
-                {
-                    updateFwItem.Click += (_, _) => UpdateFirmware(device);
-                }
+                updateFwItem.Click += (_, _) => UpdateFirmware(device);
                 deviceItem.DropDownItems.Add(updateFwItem);
 
                 _contextMenu.Items.Add(deviceItem);
@@ -1640,8 +1628,7 @@ public class TrayApplicationContext : ApplicationContext
 
                                 if (result == DialogResult.Yes)
                                 {
-                                    var dev = device; // capture
-                                    _ = Task.Run(async () => await UpdateFirmware(dev));
+                                    _ = Task.Run(async () => await UpdateFirmware(device));
                                 }
                             }
                         });

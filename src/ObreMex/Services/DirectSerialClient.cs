@@ -107,8 +107,7 @@ public class DirectSerialClient
             try
             {
                 using var port = OpenPort(comPort);
-                var result = SendAndReceiveWithStatus(port, (byte)slotAddress, INST_STATUS_REQUEST, Array.Empty<byte>());
-                return result.Status;
+                return SendAndReceiveWithStatus(port, (byte)slotAddress, INST_STATUS_REQUEST, Array.Empty<byte>()).Status;
             }
             catch (Exception ex)
             {
@@ -200,8 +199,7 @@ public class DirectSerialClient
 
     private byte[]? SendAndReceive(SerialPort port, byte address, int instruction, byte[] payload)
     {
-        var result = SendAndReceiveWithStatus(port, address, instruction, payload);
-        return result.Payload;
+        return SendAndReceiveWithStatus(port, address, instruction, payload).Payload;
     }
 
     private (int Status, byte[]? Payload) SendAndReceiveWithStatus(SerialPort port, byte address, int instruction, byte[] payload)
